@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -51,8 +52,8 @@ namespace xaml2image.Tests
         // A PNG's width and height stand big-endian at bytes 16 and 20 of its header.
         static (int width, int height) PngSize(string path)
         {
-            byte[] b = File.ReadAllBytes(path);
-            return ((b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19], (b[20] << 24) | (b[21] << 16) | (b[22] << 8) | b[23]);
+            byte[] png = File.ReadAllBytes(path);
+            return (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)));
         }
 
         [WindowsFact]
